@@ -1,0 +1,9 @@
+namespace torneTec.CmnDSValueAccess
+{
+  public enum LoggingType
+  {
+    NONE = 0,
+    PYFILE = 1,
+    MFILE = 2
+  }
+}
