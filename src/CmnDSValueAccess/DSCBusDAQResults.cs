@@ -9,7 +9,7 @@ namespace torneTec.CmnDSValueAccess
     private Object myLock=new Object();
 
     public List<IBusDAQRawDataAccess> Add(DSCCANMMBusDaqConfig busDaqCfg, 
-      torneTec.InterfaceDefinitions.ExperimentHardwareDescriptionAccess.PlatformManagementTypes.PlatformInfoType platformType, IBusDAQEvents busDaqEvents)
+      PlatformInfoType platformType, IBusDAQEvents busDaqEvents)
     {
       lock (myLock)
       {

@@ -3,7 +3,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.IO;
 
-using CmnDSValueAccessCore;
+using torneTec.CmnDSValueAccessCore;
 
 namespace torneTec.CmnDSValueAccess
 {

@@ -1,14 +1,14 @@
 using System;
 
-using CmnDSValueAccessCore;
+using torneTec.CmnDSValueAccessCore;
 
 namespace torneTec.CmnDSValueAccess
 {
     public class DSCCanReplay : ICanReplay
     {
         private IDCIAdapterBusNav   replayAdapter = null;
-        private readonly IBusFrameRingBuffer replayRingBuffer = new DSCBusFrameRingBuffer(1000, eBusType.eCAN);
-        private readonly IBusFrameRingBuffer monitorRingBuffer = new DSCBusFrameRingBuffer(1000, eBusType.eCAN);
+        private readonly IBusFrameRingBuffer replayRingBuffer = new DSCBusFrameRingBuffer(1000, eBusType.eBusTypeCAN);
+        private readonly IBusFrameRingBuffer monitorRingBuffer = new DSCBusFrameRingBuffer(1000, eBusType.eBusTypeCAN);
         private readonly Object myLock = new Object ();                                                                                                 
 
 

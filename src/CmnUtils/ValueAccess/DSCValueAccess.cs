@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using torneTec.Common.ValueAccess;
-using CmnDSValueAccessCore;
+using torneTec.CmnDSValueAccessCore;
 using System.Threading;
 using System.Runtime.CompilerServices;
 

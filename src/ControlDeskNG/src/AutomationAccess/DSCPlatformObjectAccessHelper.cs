@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using CmnDSValueAccessCore;
+using torneTec.CmnDSValueAccessCore;
 
 using torneTec.Common.BasicVarDesc;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using CmnDSValueAccessCore;
+using torneTec.CmnDSValueAccessCore;
 using torneTec.Common.ValueAccess;
 
 namespace torneTec.CmnDSValueAccess
@@ -45,7 +45,7 @@ namespace torneTec.CmnDSValueAccess
 
         public DSCPlatformWatcher(string platformName, torneTec.InterfaceDefinitions.PlatformManagement.IExperimentPlatformAccess platformAccess, uint numNodes, SynchronizationContext mainThreadSyncContext, bool toolOnline, IPCTimestamp toolOnlineStartTS, bool toolMeasures, IPCTimestamp toolMeasuresStartTS)
         {
-            if (platformAccess is torneTec.InterfaceDefinitions.PlatformManagement.IPlatformInfoUnitTestAccess)
+            if (platformAccess is IPlatformInfoUnitTestAccess)
             {
                 platformObjectAccessHelper = new DSCPlatformInfoUnitTestAccess(platformName, platformAccess, mainThreadSyncContext, toolOnline, toolMeasures);
             }
