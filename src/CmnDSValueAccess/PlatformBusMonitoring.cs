@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
-using CmnDSValueAccessCore;
+using torneTec.CmnDSValueAccessCore;
 using CmnDSValueAccessDTAWrapper;
+using ApplicationId = CmnDSValueAccessDTAWrapper.ApplicationId;
 
 namespace torneTec.CmnDSValueAccess
 {

@@ -7,6 +7,7 @@ using torneTec.CmnDSValueAccessCore;
 using torneTec.Common.DataTypes;
 using torneTec.Common.ValueAccess;
 using torneTec.InterfaceDefinitions.PlatformManagement;
+using torneTec.PlatformManagement.Automation;
 
 namespace torneTec.CmnDSValueAccess
 {
@@ -309,6 +310,89 @@ namespace torneTec.CmnDSValueAccess
     public bool GetChildBoardNames(string platformName, out List<string> boardNames)
     {
       return PlatformAccess.GetPlatformObject(platformName).getMPBoardNames(platformName, out boardNames);
+    }
+
+    public bool GetChildApplUUIDS(string platformName, out List<string> uuids)
+    {
+      uuids = PlatformAccess.GetPlatformObject(platformName).GetPlatformConfiguration().GetChildApplicationUUIDs();
+      return true;
+    }
+
+    public bool getInterfaceConnectionType(out bool netConnection)
+    {
+      netConnection = PlatformAccess.GetPlatformObject(platformName).ConnectionType == InterfaceConnectionType.Ethernet;
+      return true;
+    }
+
+    public bool getPlatformType(out PlatformInfoType platformType)
+    {
+      switch (PlatformAccess.GetPlatformObject(platformName).PlatformType)
+      {
+        case PlatformType.Mabx:
+          platformType = PlatformInfoType.MABX;
+          break;
+        case PlatformType.Ds1005:
+          platformType = PlatformInfoType.Ds1005;
+          break;
+        case PlatformType.Ds1006:
+          platformType = PlatformInfoType.Ds1006;
+          break;
+        case PlatformType.Mpm:
+          platformType = PlatformInfoType.MultiProcessor;
+          break;
+        case PlatformType.Scalexio:
+          platformType = PlatformInfoType.Scalexio;
+          break;
+        case PlatformType.CanMon:
+          platformType = PlatformInfoType.CanMonitoring;
+          break;
+        case PlatformType.LinMon:
+          platformType = PlatformInfoType.LinMonitoring;
+          break;
+        case PlatformType.FlexRayMon:
+          platformType = PlatformInfoType.FlexRayMonitoring;
+          break;
+        default:
+          platformType = PlatformInfoType.None;
+          return false;
+      }
+      return true;
+    }
+
+    public string BoardName(string subPlatformName)
+    {
+      IPlatformInfoUnitTest platformObject = PlatformAccess.GetPlatformObject(platformName);
+      if (platformObject.PlatformType == PlatformType.Mpm)
+      {
+        return platformObject.MPBoardName(subPlatformName);
+      }
+      return platformObject.SPBoardName;
+    }
+
+    public int ServiceId(string subPlatformName)
+    {
+      return PlatformAccess.GetPlatformObject(platformName).GetPlatformConfiguration().GetServiceIDFor(subPlatformName);
+    }
+
+    public double BaseTaskSamplingPeriod(string subPlatformName)
+    {
+      return PlatformAccess.GetPlatformObject(platformName).GetPlatformConfiguration().GetBaseTaskSamplingPeriodFor(subPlatformName);
+    }
+
+    public bool getSDFFilePath(ref string sdfFilePath)
+    {
+      sdfFilePath = PlatformAccess.GetPlatformObject(platformName).GetPlatformConfiguration().SDFFilePath;
+      return (null != sdfFilePath);
+    }
+
+    public bool ResolveScalarVariable(ref DSCVariableConfig varConfig)
+    {
+      IPlatformInfoUnitTest platformObject = PlatformAccess.GetPlatformObject(platformName);
+      if (platformObject.PlatformType == PlatformType.Mpm)
+      {
+        return platformObject.resolveScalarMPVariable(ref varConfig);
+      }
+      return platformObject.resolveScalarVariable(ref varConfig);
     }
 
     /// <summary>
