@@ -1,0 +1,75 @@
+using System.Collections.Generic;
+using torneTec.CmnDSValueAccess;
+using torneTec.CmnDSValueAccessCore;
+using Xunit;
+
+namespace CmnDSValueAccess.Tests
+{
+    public class BusDaqConfigTests
+    {
+        [Theory]
+        [InlineData(PlatformInfoType.CanMonitoring, 0, eBusType.eBusTypeCAN)]
+        [InlineData(PlatformInfoType.LinMonitoring, 0, eBusType.eBusTypeLIN)]
+        [InlineData(PlatformInfoType.FlexRayMonitoring, 0, eBusType.eBusTypeFLX)]
+        [InlineData(PlatformInfoType.Ds1006, 31, eBusType.eBusTypeCAN)]
+        [InlineData(PlatformInfoType.MABX, 30, eBusType.eBusTypeLIN)]
+        [InlineData(PlatformInfoType.MultiProcessor, 29, eBusType.eBusTypeFLX)]
+        [InlineData(PlatformInfoType.Ds1005, 63, eBusType.eBusTypeNone)]
+        [InlineData(PlatformInfoType.Scalexio, 63, eBusType.eBusTypeCAN)]
+        [InlineData(PlatformInfoType.Ds2510, 62, eBusType.eBusTypeLIN)]
+        [InlineData(PlatformInfoType.Scalexio, 61, eBusType.eBusTypeFLX)]
+        [InlineData(PlatformInfoType.Ds2510, 31, eBusType.eBusTypeNone)]
+        [InlineData(PlatformInfoType.None, 31, eBusType.eBusTypeNone)]
+        public void BusTypeFollowsPlatformAndHostService(PlatformInfoType platformType, int hostService, eBusType expected)
+        {
+            Assert.Equal(expected, DSCCANMMBusDaqConfig.GetBusType(platformType, hostService));
+        }
+
+        private static DSCVariableConfig OnBoard(string board, string path)
+        {
+            DSCVariableConfig config = new DSCVariableConfig("MP", path);
+            config.BoardName = board;
+            return config;
+        }
+
+        [Fact]
+        public void SplitGivesOneConfigPerBoard()
+        {
+            DSCCANMMBusDaqConfig config = new DSCCANMMBusDaqConfig(new DSCBusDAQReceiver(), 31);
+            config.VarConfigForID.Add(OnBoard("B1", "id1"));
+            config.VarConfigForID.Add(OnBoard("B2", "id2"));
+            config.VarConfigForID.Add(OnBoard("B1", "id3"));
+            config.VarConfigForSERVICE.Add(OnBoard("B2", "service2"));
+
+            Dictionary<string, DSCCANMMBusDaqConfig> split = config.Split();
+
+            Assert.Equal(new[] { "B1", "B2" }, split.Keys);
+            Assert.Equal(new[] { "id1", "id3" }, split["B1"].VarConfigForID.ConvertAll(c => c.VariablePath));
+            Assert.Empty(split["B1"].VarConfigForSERVICE);
+            Assert.Equal("service2", split["B2"].VarConfigForSERVICE[0].VariablePath);
+            Assert.Equal(31, split["B2"].HostServiceId);
+        }
+
+        [Fact]
+        public void OnlineStartClearsDaqEventsAndCopyIsDeep()
+        {
+            DSCBusDAQEvents events = new DSCBusDAQEvents();
+            events.NotifyOnlineStart(new DSCPCTimestamp(100));
+            events.NotifyDaqStart(new DSCPCTimestamp(200));
+            events.NotifyDaqStop(new DSCPCTimestamp(300));
+
+            IBusDAQEvents copy = events.Copy();
+            events.NotifyDaqStart(new DSCPCTimestamp(400));
+            Assert.Equal(new long[] { 200 }, copy.DaqStartPerfTs);
+            Assert.Equal(new long[] { 300 }, copy.DaqStopPerfTs);
+            Assert.Equal(100, copy.OnlineStartTimestamp.PerfT);
+
+            events.NotifyOnlineStop(new DSCPCTimestamp(500));
+            events.NotifyOnlineStart(new DSCPCTimestamp(600));
+            Assert.Empty(events.DaqStartTimestamps);
+            Assert.Empty(events.DaqStopTimestamps);
+            Assert.Null(events.LatestDaqStartTimestamp);
+            Assert.Equal(-1, events.OnlineStopTimestamp.PerfT);
+        }
+    }
+}
