@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Threading;
+using torneTec.CmnDSValueAccess;
+using torneTec.CmnDSValueAccessCore;
+using torneTec.Common.BasicVarDesc;
+using torneTec.Common.DataTypes;
+using torneTec.Common.InterfaceDefinitions.ComponentManagementLib;
+using torneTec.Common.ServiceProvider;
+using torneTec.Common.ValueAccess;
+using torneTec.GlobalStateManagerInternalLib5;
+using torneTec.InterfaceDefinitions.PlatformManagement;
+using torneTec.PlatformManagement.Automation;
+using torneTec.ProjectExperimentInternalLib5;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CmnDSValueAccess.Tests
+{
+    /// <summary>Plays the host tool: its services, once for the test run, and the platforms of the experiment.</summary>
+    internal static class Host
+    {
+        public static readonly ExperimentPlatformAccess Platforms = new ExperimentPlatformAccess();
+        public static readonly GlobalStateManager Gsm = new GlobalStateManager();
+        private static DSCValueAccess service;
+
+        /// <summary>The application every processor platform runs: an int, a double and a pointer to a float.</summary>
+        public static VariableDescription Application(string name)
+        {
+            return new VariableDescription(name)
+                .AddVariable("Model Root/Counter", BaseType.Int32, 0x100)
+                .AddVariable("Model Root/Gain", BaseType.Float64, 0x108)
+                .AddVariable("Model Root/Pointed", BaseType.Float32, 0x200, 4, VDAddressModeConstants.Explicit)
+                .AddRelatedFile("sdf", name + ".sdf")
+                .AddRelatedFile("trc", name + ".trc")
+                .AddRasterInfo(0.001);
+        }
+
+        public static PlatformObject AddProcessorPlatform(string name, PlatformType type, string boardName)
+        {
+            VirtualBoard board = VirtualHardware.AddBoard(boardName);
+            board.Write(0x200, BitConverter.GetBytes(0x300u));
+            PlatformObject platform = new PlatformObject(name, type, new Device(Application(name.ToLower())));
+            platform.Information[PlatformInformation.BoardName] = boardName;
+            platform.Information[PlatformInformation.InterfaceConnectionType] = InterfaceConnectionType.Bus;
+            Platforms.Add(platform);
+            return platform;
+        }
+
+        public static DSCValueAccess Start()
+        {
+            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+            if (service == null)
+            {
+                ServiceProviderClass serviceProvider = new ServiceProviderClass();
+                serviceProvider.RegisterService(Platforms, typeof(IExperimentPlatformAccess).GUID);
+                serviceProvider.RegisterService(Gsm, typeof(IGlobalStateCCPoint).GUID);
+                serviceProvider.RegisterService(new ProjectManager(Path.GetTempPath()), typeof(IDSProjectManager).GUID);
+                AddProcessorPlatform("DS1006", PlatformType.Ds1006, "ds1006_1");
+                AddProcessorPlatform("DS1005", PlatformType.Ds1005, "ds1005_1");
+                AddProcessorPlatform("MABX", PlatformType.Mabx, "mabx_1");
+                service = DSCValueAccess.GetService();
+            }
+            SetState(1, 1);
+            return service;
+        }
+
+        public static void SetState(int stateID, int value)
+        {
+            if (Gsm.GetState(stateID) != value)
+            {
+                Gsm.SetState(stateID, value);
+            }
+        }
+    }
+
+    /// <summary>Collects what a watcher posts.</summary>
+    internal class Receiver : IValueChangedReceiver
+    {
+        public readonly BlockingCollection<object> Values = new BlockingCollection<object>();
+
+        public void ValueChanged(object value)
+        {
+            Values.Add(value);
+        }
+
+        public object Next(int timeoutMs = 3000)
+        {
+            object value;
+            return Values.TryTake(out value, timeoutMs) ? value : "none";
+        }
+    }
+}
