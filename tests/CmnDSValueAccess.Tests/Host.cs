@@ -38,10 +38,15 @@ namespace CmnDSValueAccess.Tests
                 .AddRasterInfo(0.001);
         }
 
+        /// <summary>A board whose application holds at 0x200 a pointer to 0x300.</summary>
+        public static void AddBoard(string boardName)
+        {
+            VirtualHardware.AddBoard(boardName).Write(0x200, BitConverter.GetBytes(0x300u));
+        }
+
         public static PlatformObject AddProcessorPlatform(string name, PlatformType type, string boardName)
         {
-            VirtualBoard board = VirtualHardware.AddBoard(boardName);
-            board.Write(0x200, BitConverter.GetBytes(0x300u));
+            AddBoard(boardName);
             PlatformObject platform = new PlatformObject(name, type, new Device(Application(name.ToLower())));
             platform.Information[PlatformInformation.BoardName] = boardName;
             platform.Information[PlatformInformation.InterfaceConnectionType] = InterfaceConnectionType.Bus;
