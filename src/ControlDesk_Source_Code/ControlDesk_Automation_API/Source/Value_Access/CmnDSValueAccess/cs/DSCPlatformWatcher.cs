@@ -988,6 +988,7 @@ namespace torneTec.CmnDSValueAccess
             this.autoReconnectThreadLoop = true;
 
             Thread reconnectThread = new Thread(autoReconnectStep);
+            reconnectThread.IsBackground = true;
             reconnectThread.SetApartmentState(ApartmentState.STA);
             reconnectThread.Name = "reconnectStep " + this.platformName;
             reconnectThread.Start();
