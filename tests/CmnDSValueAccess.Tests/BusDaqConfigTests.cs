@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using torneTec.CmnDSValueAccess;
 using torneTec.CmnDSValueAccessCore;
@@ -70,6 +71,29 @@ namespace CmnDSValueAccess.Tests
             Assert.Empty(events.DaqStopTimestamps);
             Assert.Null(events.LatestDaqStartTimestamp);
             Assert.Equal(-1, events.OnlineStopTimestamp.PerfT);
+        }
+
+        [Fact]
+        public void BusDaqMessagesConvertTimesAgainstTheOnlineAndDaqStart()
+        {
+            DSCBusDAQMessages.SelfTest();
+            DSCBusDAQMessages messages = new DSCBusDAQMessages(eBusType.eBusTypeCAN, new DSCBusDAQEvents());
+            Assert.Equal(-1, messages.PCOnlineTSFromPerfT(5000));
+            Assert.Equal(-1, messages.PCDaq_TS(5000));
+
+            messages.BusDaqEvents.NotifyOnlineStart(new DSCPCTimestamp(1000));
+            messages.BusDaqEvents.NotifyDaqStart(new DSCPCTimestamp(1500));
+            messages.RTSimTimeMinusHostTime_PerfT = 20000000;
+            double pcOnlineT;
+            Assert.True(messages.ApplicationTime2PCOnlineT(10.0, out pcOnlineT));
+
+            Assert.Equal(7.9999, pcOnlineT, 9);
+            Assert.Equal(4000, messages.PCOnlineTSFromPerfT(5000));
+            Assert.Equal(5000, messages.PerfTFromPCOnlineTS(4000));
+            Assert.Equal(3500, messages.PCDaq_TS(4000));
+            Assert.Equal(new DateTime(1000).AddSeconds(1), messages.DateTime_TS(10000000));
+            Assert.Equal(25000000, messages.I64FromTSec(messages.TSecFromI64(25000000)));
+            Assert.Equal(eBusType.eBusTypeCAN, messages.BusType);
         }
     }
 }

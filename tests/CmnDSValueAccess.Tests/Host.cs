@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using torneTec.CmnDSValueAccess;
@@ -33,6 +34,10 @@ namespace CmnDSValueAccess.Tests
                 .AddVariable("Model Root/Counter", BaseType.Int32, 0x100)
                 .AddVariable("Model Root/Gain", BaseType.Float64, 0x108)
                 .AddVariable("Model Root/Pointed", BaseType.Float32, 0x200, 4, VDAddressModeConstants.Explicit)
+                .AddVariable("Model Root/CAN/ID", BaseType.UInt32, 0x400)
+                .AddVariable("Model Root/CAN/SERVICE", BaseType.UInt32, 0x404)
+                .AddVariable("Model Root/CAN/DATA1", BaseType.UInt32, 0x408)
+                .AddVariable("Model Root/CAN/DATA2", BaseType.UInt32, 0x40C)
                 .AddRelatedFile("sdf", name + ".sdf")
                 .AddRelatedFile("trc", name + ".trc")
                 .AddRasterInfo(0.001);
@@ -78,6 +83,53 @@ namespace CmnDSValueAccess.Tests
             {
                 Gsm.SetState(stateID, value);
             }
+        }
+    }
+
+    /// <summary>A bus monitoring platform on a new virtual interface channel of vendor "Vendor".</summary>
+    internal static class Monitoring
+    {
+        public static PlatformObject Add(string name, PlatformType type, string interfaceName, string serial, int controllerIndex, string channel)
+        {
+            VirtualHardware.AddInterface("Vendor", interfaceName, serial, (uint)controllerIndex, channel);
+            PlatformObject platform = new PlatformObject(name, type, null);
+            PmChannel selected = new PmChannel { Interface = new PmInterface { Name = interfaceName, SerialNumber = serial, Vendor = new PmVendor { Name = "Vendor" } }, ControllerIndex = controllerIndex };
+            platform.InterfaceSelection.SelectedChannel = new PmSelection { Channel = selected };
+            platform.InterfaceSelection.SelectedController = new PmSelection { Controller = selected };
+            platform.CANSettings.BTR0 = 0x01;
+            platform.CANSettings.BTR1 = 0x1C;
+            platform.LINSettings.BaudRate = 19200;
+            platform.LINSettings.ProtocolVersion = LINProtocolVersion.Protocol_2_1;
+            Host.Platforms.Add(platform);
+            return platform;
+        }
+    }
+
+    /// <summary>Keeps a copy of each frame delivered by bus DAQ, with its PC time stamp.</summary>
+    internal class BusReceiver : IBusDAQReceiver
+    {
+        public readonly BlockingCollection<Tuple<IBusFrame, double>> Frames = new BlockingCollection<Tuple<IBusFrame, double>>();
+        public IBusDAQEvents LastEvents;
+
+        public void NewBusDAQData(List<IBusDAQRawDataAccess> busDAQRawData)
+        {
+            foreach (IBusDAQRawDataAccess data in busDAQRawData)
+            {
+                LastEvents = data.BusDaqEvents;
+                for (uint i = 0; i < data.NumMessages(); i++)
+                {
+                    double pcTime = -1;
+                    IBusFrame frame = data.BusType == eBusType.eBusTypeCAN ? data.GetCanFrame(i, ref pcTime)
+                        : data.BusType == eBusType.eBusTypeLIN ? (IBusFrame)data.GetLinFrame(i, ref pcTime) : data.GetFlxFrame(i, ref pcTime);
+                    Frames.Add(Tuple.Create(frame, pcTime));
+                }
+            }
+        }
+
+        public IBusFrame Next(int timeoutMs = 4000)
+        {
+            Tuple<IBusFrame, double> frame;
+            return Frames.TryTake(out frame, timeoutMs) ? frame.Item1 : null;
         }
     }
 
