@@ -337,6 +337,32 @@ namespace torneTec.Common.InterfaceDefinitions.DeviceInterfacesLib
 
         long TargetFrequency { get; }
     }
+
+    /// <summary>
+    /// The host's reference clock of a target: both clocks are read together at its creation and both count
+    /// 100 ns ticks, so target time = slope * PC time + intercept with slope 1.
+    /// </summary>
+    public class ReferenceClock : IReferenceClock
+    {
+        public ReferenceClock(torneTec.CmnDSValueAccessCore.VirtualNode target)
+        {
+            TargetStartTime = target.NowTicks;
+            PCStartTime = new torneTec.CmnDSValueAccessCore.CPrecisionTimer().NowHighResTicks();
+            TargetFrequency = 10000000;
+        }
+
+        public long PCStartTime { get; private set; }
+
+        public long TargetStartTime { get; private set; }
+
+        public long TargetFrequency { get; private set; }
+
+        public void GetConversionParameters(out double slope, out double intercept)
+        {
+            slope = 1.0;
+            intercept = TargetStartTime - PCStartTime;
+        }
+    }
 }
 
 namespace torneTec.Common.InterfaceDefinitions.ComponentManagementLib
