@@ -240,7 +240,7 @@ namespace torneTec.CmnDSValueAccessCore
         private readonly uint baudrate;
         private IBusFrameRingBuffer monitorBuffer;
         private Thread replayThread;
-        private volatile bool stopRequested;
+        private readonly ManualResetEvent stopRequested = new ManualResetEvent(false);
         private DateTime replayStart;
         private int numPasses;
         private double duration;
@@ -292,10 +292,11 @@ namespace torneTec.CmnDSValueAccessCore
 
         public bool startMonitoring(IBusFrameRingBuffer monitorRingBuffer, int cycleMS)
         {
-            if (!isOnline() || monitorBuffer != null)
+            if (!isOnline())
                 return false;
+            if (monitorBuffer == null)
+                VirtualHardware.Listen(iface.Channel, OnFrame);
             monitorBuffer = monitorRingBuffer;
-            VirtualHardware.Listen(iface.Channel, OnFrame);
             return true;
         }
 
@@ -321,7 +322,7 @@ namespace torneTec.CmnDSValueAccessCore
                 return false;
             this.numPasses = numPasses;
             this.duration = duration;
-            stopRequested = false;
+            stopRequested.Reset();
             pass = 1;
             numTx = 0;
             replayStart = DateTime.Now;
@@ -338,16 +339,14 @@ namespace torneTec.CmnDSValueAccessCore
                 frames.Add(buffer.Peek(i));
             frames.Sort((a, b) => a.HardwareTimestamp.CompareTo(b.HardwareTimestamp));
             double t0 = frames[0].HardwareTimestamp;
-            for (; !stopRequested && replayConditionsValid(); pass++)
+            for (; !stopRequested.WaitOne(0) && replayConditionsValid(); pass++)
             {
                 DateTime passStart = DateTime.Now;
                 bool lastPass = pass == numPasses || (numPasses <= 0 && duration <= 0);
                 foreach (IBusFrame frame in frames)
                 {
                     TimeSpan wait = TimeSpan.FromSeconds(frame.HardwareTimestamp - t0) - (DateTime.Now - passStart);
-                    if (wait > TimeSpan.Zero)
-                        Thread.Sleep(wait);
-                    if (stopRequested || !replayConditionsValid())
+                    if ((wait > TimeSpan.Zero && stopRequested.WaitOne(wait)) || stopRequested.WaitOne(0) || !replayConditionsValid())
                         break;
                     VirtualHardware.PutFrame(iface.Channel, new BusFrame(frame.Id, frame.BusId, eDirection.eDirectionTx, frame.Data, 0, 0));
                     Interlocked.Increment(ref numTx);
@@ -366,7 +365,7 @@ namespace torneTec.CmnDSValueAccessCore
             Thread thread = replayThread;
             if (thread == null)
                 return false;
-            stopRequested = true;
+            stopRequested.Set();
             thread.Join();
             return true;
         }

@@ -24,7 +24,7 @@ namespace CmnDSValueAccess.Tests
         }
 
         /// <summary>A multiprocessor system, a SCALEXIO with one and one with two applications, a DS2510.</summary>
-        private static DSCValueAccess Start()
+        internal static DSCValueAccess Start()
         {
             DSCValueAccess service = Host.Start();
             if (added)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using torneTec.CmnDSValueAccess;
 using Xunit;
 
@@ -56,6 +57,43 @@ namespace CmnDSValueAccess.Tests
             long x, y, latency;
             Assert.True(corr.dequeueTimeStampPair(out x, out y, out latency));
             Assert.Equal(Sec(1002), y);
+        }
+
+        private static int Count(string file, string text)
+        {
+            return File.ReadAllText(file).Split(new[] { text }, StringSplitOptions.None).Length - 1;
+        }
+
+        [Fact]
+        public void LogsThePairsWhileLoggingRunsAndWritesWhatItHolds()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            try
+            {
+                DSCTimestampCorrection corr = new DSCTimestampCorrection(10);
+                corr.startLogging(Path.Combine(dir, "log.py"), LoggingType.PYFILE, 60.0);
+                Enqueue(corr, 0, 1, 2, 3);
+                corr.stopLogging();
+                Enqueue(corr, 4);
+                corr.startLogging(Path.Combine(dir, "log.m"), LoggingType.MFILE, 60.0);
+                Enqueue(corr, 5);
+                corr.stopLogging();
+                corr.toMFile(Path.Combine(dir, "all.m"));
+                corr.toPyFile(Path.Combine(dir, "all.py"));
+
+                Assert.Equal(2, Count(Path.Combine(dir, "log.py"), "x_vec.append"));
+                Assert.Contains("plt.show()", File.ReadAllText(Path.Combine(dir, "log.py")));
+                Assert.Equal(1, Count(Path.Combine(dir, "log.m"), "x_vec       =[ x_vec"));
+                Assert.Contains("y_vec       =[ y_vec       1010.0000000000 ];", File.ReadAllText(Path.Combine(dir, "log.m")));
+                Assert.Equal(6, Count(Path.Combine(dir, "all.m"), "x_vec       =[ x_vec"));
+                Assert.Contains("legend('latency');", File.ReadAllText(Path.Combine(dir, "all.m")));
+                Assert.Equal(6, Count(Path.Combine(dir, "all.py"), "yE_vec.append"));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
     }
 }
