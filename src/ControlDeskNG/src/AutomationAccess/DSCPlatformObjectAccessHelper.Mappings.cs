@@ -24,7 +24,8 @@ namespace torneTec.CmnDSValueAccess
 
             foreach (IPlatformObject member in pi.PlatformObject.PoChildPlatforms)
             {
-                DSCPlatformInfo child = CreateChildMapping(member, EnumConvert(member));
+                DSCPlatformInfo child = new DSCPlatformInfo(getPlatformName(member), member, EnumConvert(member));
+                MapApplication(child);
                 child.BoardName = (string)((IPlatformInformation)member).GetPlatformInformation(PlatformInformation.BoardName);
                 child.NetConnection = pi.NetConnection;
                 child.ProcessorName = GetMPSubProcessorName(child.VariableDescription);
@@ -51,20 +52,15 @@ namespace torneTec.CmnDSValueAccess
 
             if (!pi.IsGroup)
             {
-                DSCPlatformInfo application = CreateChildMapping(pi.PlatformObject, pi.PlatformType);
-                pi.VariableDescription = application.VariableDescription;
-                pi.ExpStorageFilePath = application.ExpStorageFilePath;
-                pi.ApplicationImageFilePath = application.ApplicationImageFilePath;
-                pi.SDFFilePath = application.SDFFilePath;
-                pi.TRCFilePath = application.TRCFilePath;
-                pi.BaseTaskSamplingPeriod = application.BaseTaskSamplingPeriod;
+                MapApplication(pi);
                 pi.ApplicationUUID = GetScalexioApplicationUUID(pi.VariableDescription);
                 logInfo(" ApplicationUUID                  = <" + pi.ApplicationUUID + ">");
             }
 
             foreach (IPlatformObject member in pi.PlatformObject.PoChildPlatforms)
             {
-                DSCPlatformInfo child = CreateChildMapping(member, pi.PlatformType);
+                DSCPlatformInfo child = new DSCPlatformInfo(getPlatformName(member), member, pi.PlatformType);
+                MapApplication(child);
                 child.IPAddress = pi.IPAddress;
                 child.BoardName = pi.IPAddress;
                 child.NetConnection = true;
@@ -76,10 +72,9 @@ namespace torneTec.CmnDSValueAccess
             logInfo("------------------------------------------------------------------------------");
         }
 
-        private DSCPlatformInfo CreateChildMapping(IPlatformObject platformObject, PlatformInfoType platformType)
+        private void MapApplication(DSCPlatformInfo info)
         {
-            DSCPlatformInfo info = new DSCPlatformInfo(getPlatformName(platformObject), platformObject, platformType);
-            _Device deviceConfig = (_Device)platformObject.PoInternalInterfaces;
+            _Device deviceConfig = (_Device)info.PlatformObject.PoInternalInterfaces;
             info.VariableDescription = (IVDVariableDescription)deviceConfig.VariableDescription;
 
             info.ExpStorageFilePath = GetStorageFilePath(info.VariableDescription);
@@ -87,7 +82,6 @@ namespace torneTec.CmnDSValueAccess
             info.SDFFilePath = GetStorageFilePathOf(info, "sdf");
             info.TRCFilePath = GetStorageFilePathOf(info, "trc");
             info.BaseTaskSamplingPeriod = GetBaseTaskSamplingPeriod(info.VariableDescription);
-            return info;
         }
 
         private string GetStorageFilePathOf(DSCPlatformInfo info, string fileExt)
