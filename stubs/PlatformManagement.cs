@@ -157,14 +157,6 @@ namespace torneTec.InterfaceDefinitions.PlatformManagement
                 platforms[platform.PoExperimentName] = platform;
             }
         }
-
-        public void Remove(string platformName)
-        {
-            lock (platforms)
-            {
-                platforms.Remove(platformName);
-            }
-        }
     }
 
     /// <summary>A platform of the experiment; a bus monitoring platform also has its interface selection and settings.</summary>
