@@ -107,13 +107,20 @@ namespace torneTec.CmnDSValueAccessCore
         {
             VirtualNode node;
             nodes.TryGetValue(boardName ?? "", out node);
-            channel = boardName + "/" + hostServiceId;
-            return node;
+            VirtualBoard board = node as VirtualBoard;
+            channel = board == null ? null : board.ChannelOf(hostServiceId);
+            return board;
         }
 
         private static string Key(string boardName, int hostServiceId)
         {
             return boardName + "/" + hostServiceId;
+        }
+
+        /// <summary>Whether a capture key is meant; a null board name with host service -1 means all.</summary>
+        private static bool Meant(string key, string boardName, int hostServiceId)
+        {
+            return (boardName == null && hostServiceId == -1) || key == Key(boardName, hostServiceId);
         }
 
         public int prepareCANorLINBusCapture(string boardName, int hostServiceId, IBusMonitoringData[] busMonitoringData,
@@ -153,7 +160,7 @@ namespace torneTec.CmnDSValueAccessCore
             int stopped = 0;
             foreach (string key in new List<string>(captures.Keys))
             {
-                if ((boardName == null && hostServiceId == -1) || key == Key(boardName, hostServiceId))
+                if (Meant(key, boardName, hostServiceId))
                 {
                     captures[key].Stop();
                     captures.Remove(key);
@@ -173,7 +180,7 @@ namespace torneTec.CmnDSValueAccessCore
         {
             foreach (KeyValuePair<string, VirtualCapture> pair in captures)
             {
-                if (pair.Value.Active && ((boardName == null && hostServiceId == -1) || pair.Key == Key(boardName, hostServiceId)))
+                if (pair.Value.Active && Meant(pair.Key, boardName, hostServiceId))
                     return 1;
             }
             return 0;

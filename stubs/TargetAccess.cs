@@ -80,7 +80,7 @@ namespace CmnDSValueAccessDTAWrapper
             if (capture != null || variables == null)
                 return false;
             variableCount = variables.Length;
-            capture = new VirtualCapture(board, board.Name + "/" + daqServiceId);
+            capture = new VirtualCapture(board, board.ChannelOf(daqServiceId));
             return true;
         }
 

@@ -115,10 +115,16 @@ namespace torneTec.CmnDSValueAccessCore
             return true;
         }
 
+        /// <summary>The channel on which the model sends the frames of a host service.</summary>
+        public string ChannelOf(int hostServiceId)
+        {
+            return Name + "/" + hostServiceId;
+        }
+
         /// <summary>The model sends a frame; it reaches the captures of this board for the host service.</summary>
         public void PutFrame(int hostServiceId, IBusFrame frame)
         {
-            VirtualHardware.PutFrame(Name + "/" + hostServiceId, frame);
+            VirtualHardware.PutFrame(ChannelOf(hostServiceId), frame);
         }
     }
 
