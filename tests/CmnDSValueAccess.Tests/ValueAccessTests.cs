@@ -109,6 +109,46 @@ namespace CmnDSValueAccess.Tests
             Assert.Contains("Error CmnDSValueAccess 71/550 #1: PlatformPropertyAccess | 2", messages.ToString());
         }
 
+        private class SubmittingContext : SynchronizationContext
+        {
+            public readonly ManualResetEventSlim InSubmit = new ManualResetEventSlim();
+            public readonly ManualResetEventSlim Release = new ManualResetEventSlim();
+
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                d(state);
+                InSubmit.Set();
+                Release.Wait();
+            }
+        }
+
+        [Fact]
+        public void ErrorLoggedWhileTheLoggerSubmitsIsSentToo()
+        {
+            SubmittingContext mainThread = new SubmittingContext();
+            torneTec.CmnDSValueAccess.ValueAccessService.ErrorLogger logger = new torneTec.CmnDSValueAccess.ValueAccessService.ErrorLogger(mainThread);
+            StringWriter messages = new StringWriter();
+            TextWriter stderr = Console.Error;
+            Console.SetError(TextWriter.Synchronized(messages));
+            try
+            {
+                logger.Startup();
+                Assert.True(mainThread.InSubmit.Wait(4000));
+                logger.LogError("LateComponent", "late", 5);
+                mainThread.Release.Set();
+                for (int i = 0; i < 30 && !messages.ToString().Contains("LateComponent | 5"); i++)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            finally
+            {
+                Console.SetError(stderr);
+                logger.Shutdown();
+            }
+            Assert.Contains("LateComponent | 5", messages.ToString());
+        }
+
         [Fact]
         public void GetBoardNameSplitsTheVariablePath()
         {

@@ -30,6 +30,7 @@ namespace torneTec.CmnDSValueAccess.ValueAccessService
         readonly object _lock;
         readonly SynchronizationContext _syncContext;
         readonly object _wait;
+        bool _signaled;
         bool _runThread;
         Thread _thread;
 
@@ -51,6 +52,7 @@ namespace torneTec.CmnDSValueAccess.ValueAccessService
             {
                 _errors.Add(new ErrorContainer(component, errorText, componentInternalErrorCode));
                 Monitor.Enter(_wait);
+                _signaled = true;
                 Monitor.Pulse(_wait);
                 Monitor.Exit(_wait);
             }
@@ -79,6 +81,7 @@ namespace torneTec.CmnDSValueAccess.ValueAccessService
                 _runThread = false;
 
                 Monitor.Enter(_wait);
+                _signaled = true;
                 Monitor.Pulse(_wait);
                 Monitor.Exit(_wait);
 
@@ -97,7 +100,8 @@ namespace torneTec.CmnDSValueAccess.ValueAccessService
                 while (_runThread)
                 {
                     Monitor.Enter(_wait);
-                    Monitor.Wait(_wait);
+                    while (!_signaled) Monitor.Wait(_wait);
+                    _signaled = false;
                     Monitor.Exit(_wait);
 
                     if (_runThread)
