@@ -49,6 +49,7 @@ namespace CmnDSValueAccess.Tests
             Assert.Empty(split["B1"].VarConfigForSERVICE);
             Assert.Equal("service2", split["B2"].VarConfigForSERVICE[0].VariablePath);
             Assert.Equal(31, split["B2"].HostServiceId);
+            Assert.Null(split["B1"].getDATA1AddrInfoArray());
         }
 
         [Fact]

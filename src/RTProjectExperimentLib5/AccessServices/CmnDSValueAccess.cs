@@ -590,7 +590,7 @@ namespace torneTec.CmnDSValueAccess
     {
       if (varConfig.Count == 0)
       {
-        return null;
+        return new List<DSCVariableConfig>();
       }
       List<DSCVariableConfig> filteredConfig = new List<DSCVariableConfig>();
       foreach (DSCVariableConfig vc in varConfig)
