@@ -336,6 +336,8 @@ namespace torneTec.Common.InterfaceDefinitions.DeviceInterfacesLib
         long TargetStartTime { get; }
 
         long TargetFrequency { get; }
+
+        long PCFrequency { get; }
     }
 
     /// <summary>
@@ -349,6 +351,7 @@ namespace torneTec.Common.InterfaceDefinitions.DeviceInterfacesLib
             TargetStartTime = target.NowTicks;
             PCStartTime = new torneTec.CmnDSValueAccessCore.CPrecisionTimer().NowHighResTicks();
             TargetFrequency = 10000000;
+            PCFrequency = 10000000;
         }
 
         public long PCStartTime { get; private set; }
@@ -356,6 +359,8 @@ namespace torneTec.Common.InterfaceDefinitions.DeviceInterfacesLib
         public long TargetStartTime { get; private set; }
 
         public long TargetFrequency { get; private set; }
+
+        public long PCFrequency { get; private set; }
 
         public void GetConversionParameters(out double slope, out double intercept)
         {

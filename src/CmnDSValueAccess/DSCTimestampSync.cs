@@ -80,6 +80,7 @@ namespace torneTec.CmnDSValueAccess
             pcStartTime = referenceClock.PCStartTime;
             targetStart = referenceClock.TargetStartTime;
             targetFreq = referenceClock.TargetFrequency;
+            pcFreq = referenceClock.PCFrequency;
           
         }
 

@@ -185,6 +185,7 @@ namespace CmnDSValueAccess.Tests
             Assert.Equal(clock.PCStartTime, sync.PcStartTime);
             Assert.Equal(clock.TargetStartTime, sync.TargetStart);
             Assert.Equal(10000000, sync.TargetFreq);
+            Assert.Equal(10000000, sync.PcFreq);
             Assert.Equal(1.0, sync.Slope);
             Assert.Equal(clock.TargetStartTime - clock.PCStartTime, sync.Intercept);
         }
