@@ -931,19 +931,19 @@ namespace torneTec.CmnDSValueAccess
                     this.readWriteAccessEmulated = this.realtimeSystemAccess.readWriteIsEmulated();
 
                     // Prepare and start the Captures:
-                    foreach (DSCBusDAQResult badDaqResult in this.busDaqResults)
+                    foreach (DSCBusDAQResult busDaqResult in this.busDaqResults)
                     {
-                        bool busDaqResultInited = (1 == this.realtimeSystemAccess.isActiveCANorLINCapture(badDaqResult.BoardName, badDaqResult.HostService));
-                        if (false == busDaqResultInited && false == this.prepareAndStartCANMMCapture(badDaqResult))
+                        bool busDaqResultInited = (1 == this.realtimeSystemAccess.isActiveCANorLINCapture(busDaqResult.BoardName, busDaqResult.HostService));
+                        if (false == busDaqResultInited && false == this.prepareAndStartCANMMCapture(busDaqResult))
                         {
                             connectAndStartPollingErrorHandler("prepareAndStartCapture failed.");
                             return;
                         }
 
-                        badDaqResult.BusDaqMessages.HwTimeMinusHostTime_PerfT = -1;
-                        badDaqResult.BusDaqMessages.LastTargetTime = -1;
-                        badDaqResult.BusDaqMessages.LastTApp0 = -1;
-                        badDaqResult.BusDaqMessages.AppTimeMinusHWTimeSync = false;
+                        busDaqResult.BusDaqMessages.HwTimeMinusHostTime_PerfT = -1;
+                        busDaqResult.BusDaqMessages.LastTargetTime = -1;
+                        busDaqResult.BusDaqMessages.LastTApp0 = -1;
+                        busDaqResult.BusDaqMessages.AppTimeMinusHWTimeSync = false;
                     }
 
                     // reset time correlation data:
@@ -1082,7 +1082,7 @@ namespace torneTec.CmnDSValueAccess
         {
             try
             {
-                if (this.DAQEnabeld)
+                if (this.DAQEnabled)
                 {
                     if (this.IsPolling)
                         return true; // ok we are running
@@ -1112,7 +1112,7 @@ namespace torneTec.CmnDSValueAccess
             get { return this.threadLoop; }
         }
 
-        private bool DAQEnabeld
+        private bool DAQEnabled
         {
             get
             {
@@ -1874,7 +1874,7 @@ namespace torneTec.CmnDSValueAccess
             {
                 this.logToMFile("timeStep Initial", 12);
 
-                IBusMonitoringData[] badMonData = new IBusMonitoringData[1];
+                IBusMonitoringData[] busMonitoringData = new IBusMonitoringData[1];
 
                 // BusDAQ non-common Events:
                 Dictionary<IBusDAQReceiver, List<IBusDAQRawDataAccess>> busDaqList = new Dictionary<IBusDAQReceiver, List<IBusDAQRawDataAccess>>();
@@ -1967,7 +1967,7 @@ namespace torneTec.CmnDSValueAccess
                             {
                                 DSCBusDAQMessages busDaqMessages = busDaqResult.BusDaqMessages;
 
-                                badMonData[0] = busDaqMessages.BusMonitoringData;
+                                busMonitoringData[0] = busDaqMessages.BusMonitoringData;
 
                                 // set some back reference to this:
                                 busDaqMessages.PlatformTypeDescription = this.platformName + " [" + this.platformType.ToString() + "]";
@@ -1980,7 +1980,7 @@ namespace torneTec.CmnDSValueAccess
                                 {
                                     this.logToMFile("timeStep getCANorLINCapture", 12);
 
-                                    if (this.realtimeSystemAccess.getCANorLINCapture(busDaqResult.BoardName, busDaqResult.HostService, badMonData) == 0)
+                                    if (this.realtimeSystemAccess.getCANorLINCapture(busDaqResult.BoardName, busDaqResult.HostService, busMonitoringData) == 0)
                                     {
                                         this.logError("timeStep: getCANorLINCapture failed.", 34);
                                         this.threadError = true;
@@ -2041,7 +2041,7 @@ namespace torneTec.CmnDSValueAccess
                                             // add new messages:
                                             if (busDaqResult.HostService == busDaqConfig.HostServiceId)
                                             {
-                                                // Comment: it's a little overhead to waste a (possible unnecessary) badDaqResult environment copy for
+                                                // Comment: it's a little overhead to waste a (possible unnecessary) busDaqResult environment copy for
                                                 // all BusDaqConfigs, but after thinking about a nicer solution I decided to
                                                 // let it like this, because it's hard to kepp count of the remaining receivers
                                                 foreach (string currBoardName in busDaqConfig.BoardNames)
