@@ -918,32 +918,32 @@ namespace torneTec.CmnDSValueAccess
 
     public ICanFrame GetCanFrame(uint index, ref double pcGlobalTimeStamp)
     {
-      ICanFrame _peakCanFrame = this.BusMonitoringData.GetCopyOfCanFrame(index);
-      if (_peakCanFrame != null)
+      ICanFrame canFrame = this.BusMonitoringData.GetCopyOfCanFrame(index);
+      if (canFrame != null)
       {
-        ApplicationTime2PCOnlineT(_peakCanFrame.ApplicationTimestamp, out pcGlobalTimeStamp);
+        ApplicationTime2PCOnlineT(canFrame.ApplicationTimestamp, out pcGlobalTimeStamp);
       }
-      return _peakCanFrame;
+      return canFrame;
     }
 
     public ILinFrame GetLinFrame(uint index, ref double pcGlobalTimeStamp)
     {
-      ILinFrame _peakLinFrame = this.BusMonitoringData.GetCopyOfLinFrame(index);
-      if (_peakLinFrame != null)
+      ILinFrame linFrame = this.BusMonitoringData.GetCopyOfLinFrame(index);
+      if (linFrame != null)
       {
-        ApplicationTime2PCOnlineT(_peakLinFrame.ApplicationTimestamp, out pcGlobalTimeStamp);
+        ApplicationTime2PCOnlineT(linFrame.ApplicationTimestamp, out pcGlobalTimeStamp);
       }
-      return _peakLinFrame;
+      return linFrame;
     }
 
     public IFlxFrame GetFlxFrame(uint index, ref double pcGlobalTimeStamp)
     {
-      IFlxFrame _peakFlxFrame = this.BusMonitoringData.GetCopyOfFlxFrame(index);
-      if (_peakFlxFrame != null)
+      IFlxFrame flxFrame = this.BusMonitoringData.GetCopyOfFlxFrame(index);
+      if (flxFrame != null)
       {
-        ApplicationTime2PCOnlineT(_peakFlxFrame.ApplicationTimestamp, out pcGlobalTimeStamp);
+        ApplicationTime2PCOnlineT(flxFrame.ApplicationTimestamp, out pcGlobalTimeStamp);
       }
-      return _peakFlxFrame;
+      return flxFrame;
     }
     private CPrecisionTimer perfTimer = new CPrecisionTimer();
     private long targetTimeMinusHostTime_PerfT = -1;
@@ -971,7 +971,7 @@ namespace torneTec.CmnDSValueAccess
       ValueChangedReceiver = valueChangedReceiver;
 
       VarConfig = new DSCVariableConfig(platformName, variablePath);
-      varConfig0 = new DSCVariableConfig(platformName, null); //last value of varConfig
+      previousVarConfig = new DSCVariableConfig(platformName, null); //last value of varConfig
     }
 
     public void shallowCopyFrom(DSCValueAccessConfig source)
@@ -987,7 +987,7 @@ namespace torneTec.CmnDSValueAccess
       this.ValueChangedReceiver = source.ValueChangedReceiver;
 
       VarConfig.copyFrom(source.VarConfig);
-      varConfig0.copyFrom(source.varConfig0);
+      previousVarConfig.copyFrom(source.previousVarConfig);
     }
 
     public void inspect(string callerString)
@@ -1002,7 +1002,7 @@ namespace torneTec.CmnDSValueAccess
       {
         return false;
       }
-      return !(VarConfig.AddrInfo.equalTypeAndValue(varConfig0.AddrInfo, 0.00001));
+      return !(VarConfig.AddrInfo.equalTypeAndValue(previousVarConfig.AddrInfo, 0.00001));
     }
 
     public void backupIfCurrentValueValid()
@@ -1016,7 +1016,7 @@ namespace torneTec.CmnDSValueAccess
     public void backup()
     {
       this.PreviousValueValid = this.CurrentValueValid;
-      varConfig0.AddrInfo.copyFrom(VarConfig.AddrInfo);
+      previousVarConfig.AddrInfo.copyFrom(VarConfig.AddrInfo);
     }
 
     public bool FirstNotificationFlag
@@ -1143,7 +1143,7 @@ namespace torneTec.CmnDSValueAccess
 
     // Private Data
     private DSCVariableConfig varConfig;
-    private DSCVariableConfig varConfig0;
+    private DSCVariableConfig previousVarConfig;
 
     private bool firstNotificationFlag;
 

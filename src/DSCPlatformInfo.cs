@@ -128,12 +128,12 @@ namespace torneTec.CmnDSValueAccess
 
         public List<string> GetChildApplicationUUIDs()
         {
-            List<string> ulids = new List<string>();
+            List<string> uuids = new List<string>();
             foreach ( string key in ChildInfos.Keys )
             {
-                ulids.Add( ChildInfos [ key ].ApplicationUUID );
+                uuids.Add( ChildInfos [ key ].ApplicationUUID );
             }
-            return ulids;
+            return uuids;
         }
 
         public void PartialClear()
@@ -159,14 +159,14 @@ namespace torneTec.CmnDSValueAccess
 
         public List<IPlatformObject> GetChildPlatformObjects()
         {
-            List<IPlatformObject> childPlatfomObjects = new List<IPlatformObject>();
+            List<IPlatformObject> childPlatformObjects = new List<IPlatformObject>();
 
             foreach ( string key in ChildInfos.Keys )
             {
-                childPlatfomObjects.Add( ChildInfos[ key ].PlatformObject );
+                childPlatformObjects.Add( ChildInfos[ key ].PlatformObject );
             }
 
-            return childPlatfomObjects;
+            return childPlatformObjects;
         }
 
         /// <summary>
