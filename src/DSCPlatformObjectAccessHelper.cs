@@ -19,7 +19,7 @@ namespace torneTec.CmnDSValueAccess
 {
     internal partial class DSCPlatformObjectAccessHelper : IPlatformInformationAccess
     {
-        internal enum TheGetPropertyEnum
+        internal enum PlatformProperty
         {
             SerialNumber = 0,
             IPAddress = 1,
@@ -247,7 +247,7 @@ namespace torneTec.CmnDSValueAccess
             }
         }
 
-        private void getProperty (TheGetPropertyEnum propertyEnum)
+        private void getProperty (PlatformProperty propertyEnum)
         {
             IPlatformObject platformObject;
             getPlatformObject(platformInfo.PlatformName, out platformObject);
@@ -258,7 +258,7 @@ namespace torneTec.CmnDSValueAccess
         {
             try
             {
-                this.getProperty(TheGetPropertyEnum.LINProtocolVersion);
+                this.getProperty(PlatformProperty.LINProtocolVersion);
                 protocolMajorVersion = this.linProtocolMajorVersion;
                 protocolMinorVersion = this.linProtocolMinorVersion;
                 return true;
@@ -276,7 +276,7 @@ namespace torneTec.CmnDSValueAccess
         {
             try
             {
-                this.getProperty(TheGetPropertyEnum.IsVirtual);
+                this.getProperty(PlatformProperty.IsVirtual);
                 isVirtual = this.isVirtual;
                 return true;
             }
@@ -291,7 +291,7 @@ namespace torneTec.CmnDSValueAccess
         {
             try
             {
-                this.getProperty(TheGetPropertyEnum.VendorName);
+                this.getProperty(PlatformProperty.VendorName);
                 vendorName = this.vendorName;
                 return true;
             }
@@ -307,7 +307,7 @@ namespace torneTec.CmnDSValueAccess
         {
             try
             {
-                this.getProperty(TheGetPropertyEnum.InterfaceName);
+                this.getProperty(PlatformProperty.InterfaceName);
                 interfaceName = this.interfaceName;
                 return true;
             }
@@ -323,7 +323,7 @@ namespace torneTec.CmnDSValueAccess
         {
             try
             {
-                this.getProperty(TheGetPropertyEnum.ControllerIndex);
+                this.getProperty(PlatformProperty.ControllerIndex);
                 controllerIndex = this.controllerIndex;
                 return true;
             }
@@ -339,7 +339,7 @@ namespace torneTec.CmnDSValueAccess
         {
             try
             {
-                this.getProperty(TheGetPropertyEnum.SerialNumber);
+                this.getProperty(PlatformProperty.SerialNumber);
                 serialNumber = this.serialNumber;
                 return true;
             }
@@ -355,7 +355,7 @@ namespace torneTec.CmnDSValueAccess
         {
             try
             {
-                this.getProperty(TheGetPropertyEnum.SerialNumberString);
+                this.getProperty(PlatformProperty.SerialNumberString);
                 serialNumberString = this.serialNumberString;
                 return true;
             }
@@ -370,7 +370,7 @@ namespace torneTec.CmnDSValueAccess
         {
             try
             {
-                this.getProperty(TheGetPropertyEnum.IPAddress);
+                this.getProperty(PlatformProperty.IPAddress);
                 internetProtocolAddress = this.internetProtocolAddress;
                 return true;
             }
@@ -398,7 +398,7 @@ namespace torneTec.CmnDSValueAccess
         {
             try
             {
-                this.getProperty(TheGetPropertyEnum.ConnectionState);
+                this.getProperty(PlatformProperty.ConnectionState);
                 return this.connected;
             }
             catch (Exception exception)
@@ -415,7 +415,7 @@ namespace torneTec.CmnDSValueAccess
             {
                 this.baudrate = -1;
                 baudRate = -1;
-                this.getProperty(TheGetPropertyEnum.Baudrate);
+                this.getProperty(PlatformProperty.Baudrate);
                 baudRate = this.baudrate;
                 return true;
             }
@@ -432,7 +432,7 @@ namespace torneTec.CmnDSValueAccess
             {
                 this.btr0 = 0;
                 btr0 = 0;
-                this.getProperty(TheGetPropertyEnum.BTR0);
+                this.getProperty(PlatformProperty.BTR0);
                 btr0 = this.btr0;
                 return true;
             }
@@ -449,7 +449,7 @@ namespace torneTec.CmnDSValueAccess
             {
                 this.btr1 = 0;
                 btr1 = 0;
-                this.getProperty(TheGetPropertyEnum.BTR1);
+                this.getProperty(PlatformProperty.BTR1);
                 btr1 = this.btr1;
                 return true;
             }
@@ -837,9 +837,9 @@ namespace torneTec.CmnDSValueAccess
             {
                 PlatformInfoType platformType;
                 getPlatformType(out platformType);
-                switch ((TheGetPropertyEnum)propertyEnumAsObject)
+                switch ((PlatformProperty)propertyEnumAsObject)
                 {
-                    case TheGetPropertyEnum.SerialNumberString:
+                    case PlatformProperty.SerialNumberString:
                         if (platformType == PlatformInfoType.FlexRayMonitoring)
                         {
                             IPmFlexRayMonitoringPlatform platBase = (IPmFlexRayMonitoringPlatform)platformInfo.PlatformObject;
@@ -848,7 +848,7 @@ namespace torneTec.CmnDSValueAccess
                         else throw new Exception("not supported.");
                         break;
 
-                    case TheGetPropertyEnum.SerialNumber:
+                    case PlatformProperty.SerialNumber:
                         switch (platformType)
                         {
                             case PlatformInfoType.CanMonitoring:
@@ -892,14 +892,14 @@ namespace torneTec.CmnDSValueAccess
                         }
                         break;
 
-                    case TheGetPropertyEnum.IPAddress:
+                    case PlatformProperty.IPAddress:
                         {
                             IPlatformInformation platBase = (IPlatformInformation)platformInfo.PlatformObject;
                             this.internetProtocolAddress = (string)platBase.GetPlatformInformation(PlatformInformation.IPAddress);
                             break;
                         }
 
-                    case TheGetPropertyEnum.ConnectionState:
+                    case PlatformProperty.ConnectionState:
                         {
                             IPlatformInformation platBase = (IPlatformInformation)platformInfo.PlatformObject;
                             Object connectionState = platBase.GetPlatformInformation(PlatformInformation.ConnectionState);
@@ -914,7 +914,7 @@ namespace torneTec.CmnDSValueAccess
                             break;
                         }
 
-                    case TheGetPropertyEnum.Baudrate:
+                    case PlatformProperty.Baudrate:
                         switch (platformType)
                         {
                             case PlatformInfoType.CanMonitoring:
@@ -935,7 +935,7 @@ namespace torneTec.CmnDSValueAccess
                         }
                         break;
 
-                    case TheGetPropertyEnum.BTR0:
+                    case PlatformProperty.BTR0:
                         switch (platformType)
                         {
                             case PlatformInfoType.CanMonitoring:
@@ -950,7 +950,7 @@ namespace torneTec.CmnDSValueAccess
                         }
                         break;
 
-                    case TheGetPropertyEnum.BTR1:
+                    case PlatformProperty.BTR1:
                         switch (platformType)
                         {
                             case PlatformInfoType.CanMonitoring:
@@ -965,7 +965,7 @@ namespace torneTec.CmnDSValueAccess
                         }
                         break;
 
-                    case TheGetPropertyEnum.LINProtocolVersion:
+                    case PlatformProperty.LINProtocolVersion:
                         switch (platformType)
                         {
                             case PlatformInfoType.LinMonitoring:
@@ -1006,7 +1006,7 @@ namespace torneTec.CmnDSValueAccess
                         }
                         break;
 
-                    case TheGetPropertyEnum.ControllerIndex:
+                    case PlatformProperty.ControllerIndex:
                         {
                             this.controllerIndex = -1;
                             switch (platformType)
@@ -1057,7 +1057,7 @@ namespace torneTec.CmnDSValueAccess
                             break;
                         }
 
-                    case TheGetPropertyEnum.IsVirtual:
+                    case PlatformProperty.IsVirtual:
                         {
                             this.isVirtual = false;
                             switch (platformType)
@@ -1086,7 +1086,7 @@ namespace torneTec.CmnDSValueAccess
                             }
                             break;
                         }
-                    case TheGetPropertyEnum.VendorName:
+                    case PlatformProperty.VendorName:
                         {
                             this.vendorName = "";
                             switch (platformType)
@@ -1115,7 +1115,7 @@ namespace torneTec.CmnDSValueAccess
                             }
                             break;
                         }
-                    case TheGetPropertyEnum.InterfaceName:
+                    case PlatformProperty.InterfaceName:
                         {
                             this.interfaceName = "";
                             switch (platformType)
