@@ -75,7 +75,7 @@ namespace torneTec.CmnDSValueAccess
 
             this.autoReconnectThreadLoop = false;
 
-            this.timeCorr = new DSCTimestampCorrection((uint)360);
+            this.timeCorr = new DSCTimestampCorrection(360);
 
             logToMFile("DSCPlatformWatcher Logging", 0);
 
@@ -1215,7 +1215,7 @@ namespace torneTec.CmnDSValueAccess
 
                 if (this.dictBusDaqConfigs.ContainsKey(client))
                 {
-                    DSCCANMMBusDaqConfig busCfg = (DSCCANMMBusDaqConfig)this.dictBusDaqConfigs[client];
+                    DSCCANMMBusDaqConfig busCfg = this.dictBusDaqConfigs[client];
                     busCfg.CycleMS = cycleMS;
 
                     // if I wouldn't set ret = true my ReconfigureCycle method would always return false!!!!!!!!!!
@@ -1359,7 +1359,7 @@ namespace torneTec.CmnDSValueAccess
 
                 this.logToMFile("remBusDAQWatcher Lock Enter", 5);
 
-                DSCCANMMBusDaqConfig busDaqcfg = (DSCCANMMBusDaqConfig)this.dictBusDaqConfigs[client];
+                DSCCANMMBusDaqConfig busDaqcfg = this.dictBusDaqConfigs[client];
 
                 // update
                 ret = this.dictBusDaqConfigs.Remove(client);

@@ -237,7 +237,7 @@ namespace torneTec.CmnDSValueAccess
                 {
                     for (i = 0ul; i < 3600000ul; i += (ulong)step)
                     {
-                        timeStampHost = (double)(i / 1000.0);
+                        timeStampHost = i / 1000.0;
 
                         double Jitter = 0.1*(r.NextDouble() - 0.5);
 

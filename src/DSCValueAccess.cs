@@ -598,7 +598,7 @@ namespace torneTec.CmnDSValueAccess
             }
         }
 
-        private void DelayThreadGlobalPlatformAccessAllowed(object flag)
+        private void DelayThreadGlobalPlatformAccessAllowed(bool flag)
         {
             RuntimeHelpers.PrepareConstrainedRegions();
 
@@ -606,7 +606,7 @@ namespace torneTec.CmnDSValueAccess
             {
                 tryEnter(myDelayLock);
                 tryEnter(myLock);
-                if (toolOnline && !(bool)flag)
+                if (toolOnline && !flag)
                 {
                     foreach (DSCPlatformWatcher watcher in platformDict.Values)
                     {
@@ -616,12 +616,12 @@ namespace torneTec.CmnDSValueAccess
                     Thread.Sleep(0);
                     tryEnter(myLock);
                 }
-                if (toolOnline != (bool)flag)
+                if (toolOnline != flag)
                 {
                     List<string> platformsToRemove = new System.Collections.Generic.List<string>();
                     foreach (string key in platformDict.Keys)
                     {
-                        if ((bool)flag)
+                        if (flag)
                         {
                             platformDict[key].NotifyOnlineStart(timeStampToolOnlineStart, false);
                         }
@@ -643,7 +643,7 @@ namespace torneTec.CmnDSValueAccess
                         platformDict.Remove(entry);
                     }
                 }
-                toolOnline = (bool)flag;
+                toolOnline = flag;
             }
             catch (ThreadAbortException)
             {
