@@ -14,7 +14,6 @@ namespace torneTec.CmnDSValueAccess
       lock (myLock)
       {
         List<IBusDAQRawDataAccess> busDAQResults = new List<IBusDAQRawDataAccess>();
-        int n = 0;
         // In the BusDAQ Config, the board name can be in the form:
         // "CAN1_CANlocal/Baudrate=500000/SampleDifference=1"
         // Here we need only the board name "CAN1_CANlocal"
@@ -27,7 +26,6 @@ namespace torneTec.CmnDSValueAccess
             CmnDSValueAccessCore.eBusType busType = DSCCANMMBusDaqConfig.GetBusType(platformType, kvp.Value.HostServiceId);
             result = new DSCBusDAQResult(kvp.Value, new DSCBusDAQMessages(busType, busDaqEvents));
             results.Add(result);
-            n++;
           }                   
           busDAQResults.Add(result.BusDaqMessages);
         }

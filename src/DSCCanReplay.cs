@@ -213,8 +213,7 @@ namespace torneTec.CmnDSValueAccess
                 if (replayAdapter == null)
                     return false;
                 replayAdapter.stopMonitoring();
-                bool result = replayAdapter.stopReplay();
-                return result;                
+                return replayAdapter.stopReplay();
             }
         }
 

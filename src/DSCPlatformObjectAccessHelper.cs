@@ -199,10 +199,9 @@ namespace torneTec.CmnDSValueAccess
 
         private bool isds2510()
         {
-            IVDVariableDescription vd = null; 
             _Device devicePlatform = (_Device)this.platformInfo.PlatformObject.PoInternalInterfaces;
             
-            vd = (IVDVariableDescription)devicePlatform.VariableDescription;
+            IVDVariableDescription vd = (IVDVariableDescription)devicePlatform.VariableDescription;
 
             if (vd != null)
             {
@@ -602,9 +601,7 @@ namespace torneTec.CmnDSValueAccess
             varConfig.BoardName = this.platformInfo.GetBoardNameFor(platformName);
             varConfig.SubVariablePath = subPlatformName;
            
-            IVDVariableDescription variableDescriptionMp = null;
-
-            variableDescriptionMp = this.platformInfo.GetVariableDescriptionFor(platformName);
+            IVDVariableDescription variableDescriptionMp = this.platformInfo.GetVariableDescriptionFor(platformName);
 
             resolveVariableInternal(varConfig.SubVariablePath, variableDescriptionMp, varConfig.AddrInfo);
         }
@@ -621,9 +618,7 @@ namespace torneTec.CmnDSValueAccess
             varConfig.BoardName = this.platformInfo.GetApplicationUUIDFor(platformName);
             varConfig.SubVariablePath = subPlatformName;
 
-            IVDVariableDescription variableDescriptionMp = null;
-
-            variableDescriptionMp = this.platformInfo.GetVariableDescriptionFor(platformName);
+            IVDVariableDescription variableDescriptionMp = this.platformInfo.GetVariableDescriptionFor(platformName);
 
             resolveVariableInternal(varConfig.SubVariablePath, variableDescriptionMp, varConfig.AddrInfo);
         }

@@ -71,7 +71,7 @@ namespace torneTec.CmnDSValueAccess
             this.stopNotification = false;
             this.myLock = new Object();
 
-            this.cycleTimeMS = this.cycleTimeMS = DSCCANMMBusDaqConfig.MaxCycleMS;
+            this.cycleTimeMS = DSCCANMMBusDaqConfig.MaxCycleMS;
 
             this.autoReconnectThreadLoop = false;
 
@@ -468,8 +468,7 @@ namespace torneTec.CmnDSValueAccess
             // use dsCAN.dll:
             this.realtimeSystemAccess = new DSCPCSystemAccess();
 
-            int result = 0;
-            result = this.realtimeSystemAccess.initForDsCanApi(vendorName, interfaceName, (uint)serialNumber, BTR0, BTR1,
+            int result = this.realtimeSystemAccess.initForDsCanApi(vendorName, interfaceName, (uint)serialNumber, BTR0, BTR1,
                                                                 (uint)controllerIndex);
             if (result == 0)
             {
@@ -560,9 +559,7 @@ namespace torneTec.CmnDSValueAccess
             // use dsLin.dll:
             this.realtimeSystemAccess = new DSCPCSystemAccess();
 
-            int result = 0;
-
-            result = this.realtimeSystemAccess.initForDsLinApi(vendorName, interfaceName, (uint)serialNumber,
+            int result = this.realtimeSystemAccess.initForDsLinApi(vendorName, interfaceName, (uint)serialNumber,
                                                                 (uint)controllerIndex, (uint)baudrate, linProtocolVersion, linProtocolSubVersion);
 
             if (result == 0)
@@ -624,8 +621,7 @@ namespace torneTec.CmnDSValueAccess
             DSCPCSystemAccess flx = new DSCPCSystemAccess();
             this.realtimeSystemAccess = flx;
 
-            int result = 0;
-            result = this.realtimeSystemAccess.initForDsFlxApi(vendorName, interfaceName, serialNumber, (uint)controllerIndex);
+            int result = this.realtimeSystemAccess.initForDsFlxApi(vendorName, interfaceName, serialNumber, (uint)controllerIndex);
 
             if (result == 0)
             {

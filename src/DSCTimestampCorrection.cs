@@ -691,10 +691,6 @@ namespace torneTec.CmnDSValueAccess
             sumX = sumX + TimeSpan.FromTicks(x - offsetX0).TotalSeconds;
             sumY = sumY + TimeSpan.FromTicks(y - offsetY0).TotalSeconds;
 
-            double tmp;
-            tmp = xmean(1 + Count());
-
-            tmp = ymean(1 + Count());
             {
                 updateOffsetAndSlope(1 + Count());
 

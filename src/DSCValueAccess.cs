@@ -676,8 +676,7 @@ namespace torneTec.CmnDSValueAccess
                 {
                     throw new System.Exception("Receiver argument null.");
                 }
-                DSCValueAccessConfig config = null;
-                config = new DSCValueAccessConfig(platformName, variablePath, receiver);
+                DSCValueAccessConfig config = new DSCValueAccessConfig(platformName, variablePath, receiver);
 
                 DSCPlatformWatcher watcher = null;
                 IBusDAQRawDataAccess canMmRawDataAccess = null;
@@ -805,8 +804,7 @@ namespace torneTec.CmnDSValueAccess
                 {
                     throw new System.Exception("Receiver argument null.");
                 }
-                DSCValueAccessConfig config = null;
-                config = new DSCValueAccessConfig(platformName, null, receiver);
+                DSCValueAccessConfig config = new DSCValueAccessConfig(platformName, null, receiver);
                 config.VarConfig = varConfig;
 
                 DSCPlatformWatcher watcher = null;
