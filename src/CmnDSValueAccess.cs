@@ -715,11 +715,11 @@ namespace torneTec.CmnDSValueAccess
       tdst.DateTime_TS(pcOnlineTicks);
       datetime_1 = new DateTime(2010, 4, 1, 0, 0, 0);
 
-      pcOnlineTicks = 60 * (Int64)10000000;
+      pcOnlineTicks = 60 * TimeSpan.TicksPerSecond;
       tdst.DateTime_TS(pcOnlineTicks);
       datetime_1 = new DateTime(2010, 4, 1, 0, 1, 0);
 
-      pcOnlineTicks = 10 * 24 * 60 * 60 * (Int64)10000000 + 60 * (Int64)10000000;
+      pcOnlineTicks = 10 * 24 * 60 * 60 * TimeSpan.TicksPerSecond + 60 * TimeSpan.TicksPerSecond;
       tdst.DateTime_TS(pcOnlineTicks);
       datetime_1 = new DateTime(2010, 4, 11, 0, 1, 0);
 
@@ -823,12 +823,12 @@ namespace torneTec.CmnDSValueAccess
 
     public double TSecFromI64(Int64 ts)
     {
-      return ts / 10000000.0; /* 1.0e7                 */
+      return ts / (double)TimeSpan.TicksPerSecond;
     }
 
     public Int64 I64FromTSec(double tsec)
     {
-      return (Int64)(tsec * 10000000.0); /* 1.0e7 */
+      return (Int64)(tsec * TimeSpan.TicksPerSecond);
     }
 
     public bool ApplicationTime2PCOnlineT(double appTime, out double pcOnlineT)
