@@ -481,7 +481,6 @@ namespace torneTec.CmnDSValueAccess
             try
             {
                 tryEnter(myDelayLock);
-                tryEnter(myLock);
                 DelayThreadGlobalPlatformAccessAllowed(flag);
             }
             catch (System.Exception exc)
@@ -491,7 +490,6 @@ namespace torneTec.CmnDSValueAccess
             }
             finally
             {
-                Monitor.Exit(myLock);
                 Monitor.Exit(myDelayLock);
             }
         }
