@@ -330,6 +330,7 @@ namespace torneTec.CmnDSValueAccess
                 tryEnter(myDelayLock);
                 tryEnter(myLock);
                 shutdown = false;
+                errorLogger.Startup();
                 gsmStateEventHandler = new GSMStateEventHandler(this);
             }
             catch (System.Exception exc)
@@ -561,6 +562,7 @@ namespace torneTec.CmnDSValueAccess
                 tryEnter(myDelayLock);
                 tryEnter(myLock);
                 shutdown = false;
+                errorLogger.Startup();
                 gsmStateEventHandler = null;
             }
             catch (System.Exception exc)

@@ -88,6 +88,8 @@ namespace CmnDSValueAccess.Tests
             Host.Start();
             DSCValueAccess service = new DSCValueAccess(Host.Platforms);
             service.NotifyStartupWithoutGSM();
+            service.NotifyShutdown();
+            service.NotifyStartupWithoutGSM();
             service.NotifyOnlineState2(true);
             StringWriter messages = new StringWriter();
             TextWriter stderr = Console.Error;
