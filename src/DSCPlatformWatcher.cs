@@ -28,6 +28,7 @@ namespace torneTec.CmnDSValueAccess
         private bool threadError;
         private bool threadLoop;
         private bool autoReconnectThreadLoop;
+        private Thread reconnectThread;
         private bool stopNotification;
         private DateTime lastConnectErrorDateTime = new DateTime(1969, 10, 1);
         private Object myLock;
@@ -984,6 +985,7 @@ namespace torneTec.CmnDSValueAccess
             this.autoReconnectThreadLoop = true;
 
             Thread reconnectThread = new Thread(autoReconnectStep);
+            this.reconnectThread = reconnectThread;
             reconnectThread.IsBackground = true;
             reconnectThread.SetApartmentState(ApartmentState.STA);
             reconnectThread.Name = "reconnectStep " + this.platformName;
@@ -1488,9 +1490,9 @@ namespace torneTec.CmnDSValueAccess
             {
                 this.logToMFile("addVariableWatcher", 6);
 
-                bool free2access = this.readWriteAccessAllowed();
-
                 this.tryEnter(myLock);
+
+                bool free2access = this.readWriteAccessAllowed();
 
                 this.logToMFile("addVariableWatcher Lock Enter", 6);
 
@@ -1566,9 +1568,9 @@ namespace torneTec.CmnDSValueAccess
             {
                 this.logToMFile("writeValueToBuffer", 8);
 
-                bool free2access = this.readWriteAccessAllowed();
-
                 this.tryEnter(myLock);
+
+                bool free2access = this.readWriteAccessAllowed();
 
                 this.logToMFile("writeValueToBuffer LOCK Enter", 8);
 
@@ -1609,9 +1611,9 @@ namespace torneTec.CmnDSValueAccess
             {
                 this.logToMFile("readValueFromBuffer", 9);
 
-                bool free2access = this.readWriteAccessAllowed();
-
                 this.tryEnter(myLock);
+
+                bool free2access = this.readWriteAccessAllowed();
 
                 this.logToMFile("readValueFromBuffer LOCK Enter", 9);
 
@@ -1651,9 +1653,9 @@ namespace torneTec.CmnDSValueAccess
             {
                 this.logToMFile("writeValueToPlatform", 10);
 
-                bool free2access = this.readWriteAccessAllowed();
-
                 this.tryEnter(myLock);
+
+                bool free2access = this.readWriteAccessAllowed();
 
                 this.logToMFile("writeValueToPlatform LOCK Enter", 10);
 
@@ -1682,9 +1684,9 @@ namespace torneTec.CmnDSValueAccess
             {
                 this.logToMFile("readValueFromPlatform", 11);
 
-                bool free2access = this.readWriteAccessAllowed();
-
                 this.tryEnter(myLock);
+
+                bool free2access = this.readWriteAccessAllowed();
 
                 this.logToMFile("readValueFromPlatform LOCK Enter", 11);
 
@@ -1928,6 +1930,10 @@ namespace torneTec.CmnDSValueAccess
                     try
                     {
                         this.tryEnter(myLock);
+
+                        // stopped while waiting for the lock:
+                        if (!this.threadLoop)
+                            return;
 
                         this.cycleTimeMS = DSCCANMMBusDaqConfig.MaxCycleMS;
                         foreach (KeyValuePair<IBusDAQReceiver, DSCCANMMBusDaqConfig> pair in this.busDaqConfigsDict)
@@ -2187,7 +2193,7 @@ namespace torneTec.CmnDSValueAccess
         {
             this.logToMFile("reconnectStep Initial", 13);
 
-            while (this.autoReconnectThreadLoop)
+            while (this.autoReconnectThreadLoop && this.reconnectThread == Thread.CurrentThread)
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
 
