@@ -67,7 +67,8 @@ namespace torneTec.CmnDSValueAccess
             this.mainThreadSyncContext = mainThreadSyncContext;
 
             IPlatformObject newObject;
-            getPlatformObject(platformName, out newObject);
+            if (!getPlatformObject(platformName, out newObject))
+                throw new Exception("Platform " + platformName + " not found.");
             this.platformInfo = new DSCPlatformInfo (platformName, newObject, EnumConvert(newObject));
             
             this.ping = new Ping();
@@ -282,7 +283,7 @@ namespace torneTec.CmnDSValueAccess
             catch (Exception exception)
             {
                 logError("getIsVirtual Exception " + exception.Message, 4);
-                this.serialNumber = 0;
+                isVirtual = false;
                 return false;
             }
         }
@@ -297,7 +298,7 @@ namespace torneTec.CmnDSValueAccess
             catch (Exception exception)
             {
                 logError("getVendorName Exception " + exception.Message, 5);
-                serialNumber = 0;
+                vendorName = "";
                 return false;
             }
         }
@@ -313,7 +314,7 @@ namespace torneTec.CmnDSValueAccess
             catch (Exception exception)
             {
                 logError("getInterfaceName Exception " + exception.Message, 6);
-                this.serialNumber = 0;
+                interfaceName = "";
                 return false;
             }
         }
@@ -329,7 +330,7 @@ namespace torneTec.CmnDSValueAccess
             catch (Exception exception)
             {
                 logError("getControllerIndex Exception " + exception.Message, 7);
-                this.serialNumber = 0;
+                controllerIndex = -1;
                 return false;
             }
         }
@@ -1147,6 +1148,7 @@ namespace torneTec.CmnDSValueAccess
             catch (Exception exception)
             {
                 logError("GetPropertyInternal Exception: " + exception.Message, 16);
+                throw;
             }
         }
     }

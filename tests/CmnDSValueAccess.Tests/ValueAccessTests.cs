@@ -96,7 +96,8 @@ namespace CmnDSValueAccess.Tests
             Console.SetError(TextWriter.Synchronized(messages));
             try
             {
-                Assert.Throws<Exception>(() => service.ReadValue("Nowhere()://Model Root/Counter", "Nowhere"));
+                Exception unknown = Assert.Throws<Exception>(() => service.ReadValue("Nowhere()://Model Root/Counter", "Nowhere"));
+                Assert.Contains("Platform Nowhere not found", unknown.Message);
                 Assert.Throws<Exception>(() => service.ReadValue("DS1006()://Model Root/Missing", "DS1006"));
                 for (int i = 0; i < 50 && !messages.ToString().Contains("PlatformPropertyAccess | 2"); i++)
                 {
