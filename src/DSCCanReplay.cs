@@ -23,9 +23,12 @@ namespace torneTec.CmnDSValueAccess
         {
             get
             {
-                if (replayAdapter != null)
-                    return replayAdapter.getUsedHwSerialNumber();
-                return 0;
+                lock (myLock)
+                {
+                    if (replayAdapter != null)
+                        return replayAdapter.getUsedHwSerialNumber();
+                    return 0;
+                }
             }
         }
 
@@ -33,9 +36,12 @@ namespace torneTec.CmnDSValueAccess
         {
             get
             {
-                if (replayAdapter != null)
-                    return replayAdapter.getUsedControllerIndex();
-                return 0;
+                lock (myLock)
+                {
+                    if (replayAdapter != null)
+                        return replayAdapter.getUsedControllerIndex();
+                    return 0;
+                }
             }
         }
 
@@ -43,9 +49,12 @@ namespace torneTec.CmnDSValueAccess
         {
             get
             {
-                if (replayAdapter != null)
-                    return replayAdapter.getUsedBaudrate();
-                return 0;
+                lock (myLock)
+                {
+                    if (replayAdapter != null)
+                        return replayAdapter.getUsedBaudrate();
+                    return 0;
+                }
             }
         }
 
@@ -53,9 +62,12 @@ namespace torneTec.CmnDSValueAccess
         {
             get
             {
-                if (replayAdapter != null)
-                    return replayAdapter.getUsedAdapterTypeName();
-                return "";
+                lock (myLock)
+                {
+                    if (replayAdapter != null)
+                        return replayAdapter.getUsedAdapterTypeName();
+                    return "";
+                }
             }
         }
 
@@ -77,18 +89,24 @@ namespace torneTec.CmnDSValueAccess
 
         public double ReplayActiveTime()
         {
-            if (replayAdapter != null)
-                return replayAdapter.replayActiveTime();
-            else
-                return 0;
+            lock (myLock)
+            {
+                if (replayAdapter != null)
+                    return replayAdapter.replayActiveTime();
+                else
+                    return 0;
+            }
         }
 
         public int ReplayPass()
         {
-            if (replayAdapter != null)
-                return replayAdapter.replayPass();
-            else
-                return 0;
+            lock (myLock)
+            {
+                if (replayAdapter != null)
+                    return replayAdapter.replayPass();
+                else
+                    return 0;
+            }
         }
 
         public uint ReplayMessagesLeft()
@@ -98,34 +116,46 @@ namespace torneTec.CmnDSValueAccess
 
         public uint NumTx()
         {
-            if (replayAdapter != null)
-                return replayAdapter.NumTx();
-            else
-                return 0;
+            lock (myLock)
+            {
+                if (replayAdapter != null)
+                    return replayAdapter.NumTx();
+                else
+                    return 0;
+            }
         }
 
         public uint NumTxErrors()
         {
-            if (replayAdapter != null)
-                return replayAdapter.NumTxErrors();
-            else
-                return 0;
+            lock (myLock)
+            {
+                if (replayAdapter != null)
+                    return replayAdapter.NumTxErrors();
+                else
+                    return 0;
+            }
         }
 
         public uint NumRx()
         {
-            if (replayAdapter != null)
-                return replayAdapter.NumRx();
-            else
-                return 0;
+            lock (myLock)
+            {
+                if (replayAdapter != null)
+                    return replayAdapter.NumRx();
+                else
+                    return 0;
+            }
         }
 
         public uint NumRxErrors()
         {
-            if (replayAdapter != null)
-                return replayAdapter.NumRxErrors();
-            else
-                return 0;
+            lock (myLock)
+            {
+                if (replayAdapter != null)
+                    return replayAdapter.NumRxErrors();
+                else
+                    return 0;
+            }
         }
 
         public bool ReplayConditionsValid()
