@@ -505,10 +505,11 @@ namespace torneTec.CmnDSValueAccess
     public DSCCANMMBusDaqConfig Copy()
     {
       DSCCANMMBusDaqConfig newConfig = new DSCCANMMBusDaqConfig(busDAQReceiver,hostServiceId);
-      newConfig.varConfigForID = varConfigForID;
-      newConfig.varConfigForSERVICE = varConfigForSERVICE;
-      newConfig.varConfigForDATA1 = varConfigForDATA1;
-      newConfig.varConfigForDATA2 = varConfigForDATA2;
+      newConfig.varConfigForID = new List<DSCVariableConfig>(varConfigForID);
+      newConfig.varConfigForSERVICE = new List<DSCVariableConfig>(varConfigForSERVICE);
+      newConfig.varConfigForDATA1 = new List<DSCVariableConfig>(varConfigForDATA1);
+      newConfig.varConfigForDATA2 = new List<DSCVariableConfig>(varConfigForDATA2);
+      newConfig.CycleMS = CycleMS;
       return newConfig;
     }
 

@@ -103,7 +103,7 @@ namespace torneTec.CmnDSValueAccess
     {
       lock (myLock)
       {
-        return results.GetEnumerator();
+        return new List<DSCBusDAQResult>(results).GetEnumerator();
       }
     }
   }

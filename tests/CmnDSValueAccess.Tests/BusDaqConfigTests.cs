@@ -41,8 +41,13 @@ namespace CmnDSValueAccess.Tests
             config.VarConfigForID.Add(OnBoard("B2", "id2"));
             config.VarConfigForID.Add(OnBoard("B1", "id3"));
             config.VarConfigForSERVICE.Add(OnBoard("B2", "service2"));
+            config.CycleMS = 200;
 
             Dictionary<string, DSCCANMMBusDaqConfig> split = config.Split();
+            DSCCANMMBusDaqConfig copy = config.Copy();
+            copy.VarConfigForID.Clear();
+            Assert.Equal(3, config.VarConfigForID.Count);
+            Assert.Equal(200, split["B1"].CycleMS);
 
             Assert.Equal(new[] { "B1", "B2" }, split.Keys);
             Assert.Equal(new[] { "id1", "id3" }, split["B1"].VarConfigForID.ConvertAll(c => c.VariablePath));
@@ -50,6 +55,14 @@ namespace CmnDSValueAccess.Tests
             Assert.Equal("service2", split["B2"].VarConfigForSERVICE[0].VariablePath);
             Assert.Equal(31, split["B2"].HostServiceId);
             Assert.Null(split["B1"].getDATA1AddrInfoArray());
+
+            DSCBusDAQResults results = new DSCBusDAQResults();
+            results.Add(split["B1"], PlatformInfoType.MultiProcessor, new DSCBusDAQEvents());
+            foreach (DSCBusDAQResult result in results)
+            {
+                results.Add(config, PlatformInfoType.MultiProcessor, new DSCBusDAQEvents());
+            }
+            Assert.Equal(2, results.Count);
         }
 
         [Fact]
